@@ -1526,7 +1526,7 @@ namespace Blurate
                     {
                         // A trial evaluation with x and y set to 1 only checks that the expression
                         // evaluates. Any exception leaves the weights unchanged.
-                        string toValue = PixelWeightInputTextbox.Text.ToLower().Replace('x','1').Replace('y','1');
+                        string toValue = System.Text.RegularExpressions.Regex.Replace(PixelWeightInputTextbox.Text.ToLower(), @"\b[xy]\b", "1");
                         cont = expressionEvaluator.Execute(toValue);
                         useFunct = true;
                     }
@@ -1563,7 +1563,7 @@ namespace Blurate
                     // gives 8.
                     if (useFunct)
                         toPut =
-                        (int)expressionEvaluator.Execute(PixelWeightInputTextbox.Text.ToLower().Replace("x",newX.ToString()).Replace("y",newY.ToString()));
+                        (int)expressionEvaluator.Execute(System.Text.RegularExpressions.Regex.Replace(PixelWeightInputTextbox.Text.ToLower(), @"\b[xy]\b", m => m.Value == "x" ? newX.ToString() : newY.ToString()));
 
                     for (int j = 0; j < convolvLis[tempTemp].Count; j++)
                     {

@@ -33,7 +33,7 @@ namespace Blurate
 
                 reader.ReadChar();
 
-                char get_empty = reader.ReadChar();
+                char get_empty = (char)reader.PeekChar();
                 if (get_empty.Equals('#'))
                 {
                     while (reader.ReadChar() != '\n') ;
