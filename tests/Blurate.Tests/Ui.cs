@@ -17,12 +17,29 @@ namespace Blurate.Tests
     {
         protected static readonly string KernelsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "kernels.txt");
         private readonly string shippedKernels = File.ReadAllText(KernelsFile);
-        protected readonly string Dir = Path.Combine(Path.GetTempPath(), "blurate-" + Guid.NewGuid().ToString("N"));
+        /// <summary>
+        /// Made anew for each test but never removed, so that the file dialogs' last folder stays.
+        /// </summary>
+        protected static readonly string Dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "files");
         private Timer answering;
+        private readonly Timer guard = new Timer { Interval = 2000 };
+        private string unanswered;
 
         protected Ui()
         {
+            if (Directory.Exists(Dir))
+                Directory.Delete(Dir, true);
             Directory.CreateDirectory(Dir);
+            // A dialog that no answer expects is closed, and the test fails, instead of waiting.
+            guard.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    unanswered = f.Text;
+                    f.DialogResult = DialogResult.Cancel;
+                }
+            };
+            guard.Start();
         }
 
         public void Dispose()
@@ -32,7 +49,8 @@ namespace Blurate.Tests
             foreach (Form f in Application.OpenForms.Cast<Form>().Reverse().ToList())
                 f.Close();
             File.WriteAllText(KernelsFile, shippedKernels);
-            Directory.Delete(Dir, true);
+            guard.Dispose();
+            Assert.True(unanswered == null, "Dialog left open: " + unanswered);
         }
 
         protected static Blurate NewMain()
