@@ -27,6 +27,8 @@ namespace Blurate.Tests
 
         protected Ui()
         {
+            // The file dialogs fall back to the desktop when their last folder is gone.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
             if (Directory.Exists(Dir))
                 Directory.Delete(Dir, true);
             Directory.CreateDirectory(Dir);
