@@ -196,7 +196,6 @@ namespace Blurate
             // 
             // KernelDesigner
             // 
-            this.AcceptButton = this.dummybutton;
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.CancelButton = this.dummyesc;

@@ -147,8 +147,9 @@ namespace Blurate
             // added afterwards, so it always stays last.
             comboBox1.SelectedItem = Orig.GetKernelName();
             comboBox1.Items.Add("New...");
-            // These are the form's AcceptButton and CancelButton. Moving them behind button2 keeps
-            // them out of the toolbar layout.
+            // dummyesc is the form's CancelButton; dummybutton is no AcceptButton, since Mono moves
+            // the focus to it on Enter and hides the weight popup before the Enter reaches it.
+            // Moving them behind button2 keeps them out of the toolbar layout.
             dummybutton.Location = button2.Location;
             dummybutton.SendToBack();
             dummyesc.Location = button2.Location;

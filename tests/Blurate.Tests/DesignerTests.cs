@@ -147,7 +147,11 @@ namespace Blurate.Tests
         {
             RightClick(cell, "MouseUp");
             TextBox box = Find<TextBox>(d, "PixelWeightInputTextbox");
+            box.Focus();
             box.Text = weight;
+            // Enter goes through the form's key handling first, as a key press from the keyboard does.
+            Message press = Message.Create(box.Handle, 0x100, (System.IntPtr)Keys.Return, System.IntPtr.Zero);
+            box.PreProcessMessage(ref press);
             Raise(box, "KeyUp", new KeyEventArgs(Keys.Return));
         }
 
