@@ -121,7 +121,7 @@ namespace Blurate
         /// </summary>
         public void OpenImage(string file)
         {
-            bool isHdr = Path.GetExtension(file).ToLower().Equals(".hdr");
+            bool isHdr = IsHdr(file);
             Bitmap bmp = isHdr ? HdrRdWr.ReadBitmapFromHDR(file) : PpmRdWr.ReadBitmapFromPPM(file);
             if (bmp == null)
             {
@@ -144,10 +144,15 @@ namespace Blurate
         /// </summary>
         public void SaveImage(string file)
         {
-            if (Path.GetExtension(file).ToLower().Equals(".hdr"))
+            if (IsHdr(file))
                 HdrRdWr.WriteBitmapToHDR(file, (Bitmap)pictureBox1.Image);
             else
                 PpmRdWr.WriteBitmapToPPM(file, (Bitmap)pictureBox1.Image);
+        }
+
+        private static bool IsHdr(string file)
+        {
+            return Path.GetExtension(file).ToLower().Equals(".hdr");
         }
 
         private void openToolStripMenuItem_Click(object sender, EventArgs e)

@@ -18,7 +18,7 @@ namespace Blurate.Tests
 
         private static int PassPanels(KernelDesigner d)
         {
-            return d.Controls.Find("Pass_0", true).Length + d.Controls.Find("Pass_1", true).Length + d.Controls.Find("Pass_2", true).Length;
+            return Find<Panel>(d, "panel1").Controls.OfType<Splitter>().Count();
         }
 
         private static void Select<T>(KernelDesigner d, string name, object item) where T : ComboBox
