@@ -24,7 +24,7 @@ namespace Blurate
             BinaryReader reader = null;
             try
             {
-                reader = new BinaryReader(new FileStream(file, FileMode.Open));
+                reader = new BinaryReader(new FileStream(file, FileMode.Open, FileAccess.Read));
             }
             catch (Exception err)
             {
@@ -42,7 +42,7 @@ namespace Blurate
                     list.Add(item);
                 }
                 string comment = new string(list.ToArray());
-                if (!comment.Equals("#?RADIANCE"))
+                if (!comment.Equals("#?RADIANCE") && !comment.Equals("#?RGBE"))
                     return null;
 
                 char mark = reader.ReadChar();
@@ -98,6 +98,10 @@ namespace Blurate
 
                 return bmp;
             }
+            catch
+            {
+                return null;
+            }
             finally
             {
                 reader.Close();
@@ -129,9 +133,9 @@ namespace Blurate
                     {
                         int j = (l + h * lRes) * 4;
 
-                        r = currentFloatData[j];
-                        g = currentFloatData[j + 1];
-                        b = currentFloatData[j + 2];
+                        r = inFLT[j];
+                        g = inFLT[j + 1];
+                        b = inFLT[j + 2];
 
 
                         if (r - 256 > maxChannel) maxChannel = r - 256;
@@ -282,7 +286,7 @@ namespace Blurate
                             if ((count == 0) || (count > end_of_scanline - buf_pos))
                             {
                                 MessageBox.Show("bad scanline data! (in non-run)");
-                                for (; end_of_scanline < buf_pos; buf_pos++)
+                                for (; buf_pos < end_of_scanline; buf_pos++)
                                     data.Add(0f);
                                 return data.ToArray();
                             }
@@ -332,21 +336,25 @@ namespace Blurate
                 return;
             }
             // Write Head
-            writer.Write("P6\n#Create by Blurate".ToCharArray());
-            writer.Write((byte)'\n');
-            writer.Write((bitmap.Width + " " + bitmap.Height + " ").ToCharArray());
-            writer.Write("255 ".ToCharArray());
+            writer.Write("#?RADIANCE\n#Create by Blurate\nFORMAT=32-bit_rle_rgbe\n\n".ToCharArray());
+            writer.Write(("-Y " + bitmap.Height + " +X " + bitmap.Width + "\n").ToCharArray());
             
-            // Write Body
+            // Write Body: flat RGBE, as rgbe2float reads it back. Each pixel is shifted up until its
+            // largest channel is at least 128, so a pixel never looks like a run-length scanline
+            // start; a black pixel is all zero.
             for (int i = 0; i < bitmap.Height; i++)
             {
                 for (int j = 0; j < bitmap.Width; j++)
                 {
                     Color color = bitmap.GetPixel(j, i);
+                    int shift = 0;
+                    while (shift < 8 && Math.Max(color.R, Math.Max(color.G, color.B)) << shift < 128)
+                        shift++;
                     
-                    writer.Write(color.R);
-                    writer.Write(color.G);
-                    writer.Write(color.B);
+                    writer.Write((byte)(color.R << shift));
+                    writer.Write((byte)(color.G << shift));
+                    writer.Write((byte)(color.B << shift));
+                    writer.Write((byte)(shift == 8 ? 0 : 128 - shift));
                 }
             }
             // All done.

@@ -250,7 +250,8 @@ namespace Blurate
             {
                 base.OnPaint(pevent);
                 if (hideBorder)
-                    pevent.Graphics.DrawRectangle(new System.Drawing.Pen(BackColor, 5), this.ClientRectangle);
+                    using (System.Drawing.Pen pen = new System.Drawing.Pen(BackColor, 5))
+                        pevent.Graphics.DrawRectangle(pen, this.ClientRectangle);
 
             }
         }

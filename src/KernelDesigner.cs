@@ -521,10 +521,10 @@ namespace Blurate
                         string toChange = fullFormula.Substring(whereToStart, howFarToGo);
                         try
                         {
-                            // The limit of 4 stops extra commas inside trailing kernel entries
-                            // from splitting them. A '{' tail on the last part is cut off and
+                            // The limit of 3, as in drawFormula, keeps the commas inside trailing
+                            // kernel entries in the last part. Its '{' tail is cut off and
                             // re-appended after the rebuilt parameters.
-                            string[] newArr = toChange.Split(new char[] { ',' }, 4);
+                            string[] newArr = toChange.Split(new char[] { ',' }, 3);
                             string bydis = newArr[newArr.Length - 1];
                             string toSpliceOn = "";
                             if (bydis.Contains('{'))
@@ -579,7 +579,7 @@ namespace Blurate
                         string toChange = fullFormula.Substring(whereToStart, howFarToGo);
                         try
                         {
-                            string[] newArr = toChange.Split(new char[] { ',' }, 4);
+                            string[] newArr = toChange.Split(new char[] { ',' }, 3);
                             string bydis = newArr[newArr.Length - 1];
                             string toSpliceOn = "";
                             if (bydis.Contains('{'))
@@ -635,7 +635,7 @@ namespace Blurate
                         string toChange = fullFormula.Substring(whereToStart, howFarToGo);
                         try
                         {
-                            string[] newArr = toChange.Split(new char[] { ',' }, 4);
+                            string[] newArr = toChange.Split(new char[] { ',' }, 3);
                             string bydis = newArr[newArr.Length - 1];
                             string toSpliceOn = "";
                             if (bydis.Contains('{'))
@@ -1199,6 +1199,8 @@ namespace Blurate
                         Orig.SetFullFormula(fullFormula.Substring(0, whereToStart-1) + fullFormula.Substring(whereToStart + howFarToGo));
                         // Later conditions shift down an index and control names carry those
                         // indices, so the whole view is rebuilt.
+                        foreach (Control c in Enumerable.OfType<Control>(panel1.Controls).ToList())
+                            c.Dispose();
                         panel1.Controls.Clear();
                         toolTip1.RemoveAll();
                         drawFormula(-1, -1);
@@ -1434,6 +1436,8 @@ namespace Blurate
                 whereToStart += nowField.IndexOf("]");
                 // Default condition: compare against a fixed colour with a threshold block.
                 Orig.SetFullFormula(fullFormula.Substring(0, whereToStart) + "(Orig_AbsDiffThrsh:{240,203,187,255}-{80, 80, 80, 10})" + fullFormula.Substring(whereToStart));
+                foreach (Control c in Enumerable.OfType<Control>(panel1.Controls).ToList())
+                    c.Dispose();
                 panel1.Controls.Clear();
                 toolTip1.RemoveAll();
                 // Control names carry pass and condition indices, so the whole view is rebuilt.
@@ -1537,9 +1541,9 @@ namespace Blurate
                     }
                 }
                 int tempTemp = 0;
-                // Starts from the entered value and rises to the largest stored weight; used for
-                // shading.
-                int max = (int)cont;
+                // Starts from the entered value's size and rises to the largest stored weight; used
+                // for shading.
+                int max = (int)Math.Abs(cont);
                 foreach (KeyValuePair<Control, Color> c in selectedControls)
                 {
                     string[] toparse = c.Key.Name.Split('_');
@@ -1559,9 +1563,9 @@ namespace Blurate
                     // (0,4) is offset (-2,2).
                     int newX = x - ((chosenWidth[tempTemp] - 1) / 2);
                     int newY = y - ((chosenWidth[tempTemp] - 1) / 2);
-                    double toPut = cont;
-                    // Evaluated per cell and truncated to an integer. "x*x+y*y" at offset (-2,2)
-                    // gives 8.
+                    double toPut = (int)cont;
+                    // Weights are integers: a number is truncated, and an expression is evaluated per
+                    // cell and truncated. "x*x+y*y" at offset (-2,2) gives 8.
                     if (useFunct)
                         toPut =
                         (int)expressionEvaluator.Execute(System.Text.RegularExpressions.Regex.Replace(PixelWeightInputTextbox.Text.ToLower(), @"\b[xy]\b", m => m.Value == "x" ? newX.ToString() : newY.ToString()));
@@ -1671,12 +1675,12 @@ namespace Blurate
                 try
                 {
                     Orig.SetKernelName(comboBox1.SelectedItem.ToString());
+                    List<Control> remUs = Enumerable.OfType<Control>(panel1.Controls).ToList();
                     panel1.Controls.Clear();
                     // Drops tooltip registrations held for the discarded pass controls.
                     toolTip1.RemoveAll();
-                    List<Control> remUs = Enumerable.OfType<Control>(panel1.Controls).ToList();
                     foreach (Control c in remUs)
-                        if (c.Name.StartsWith("Pass_"))
+                        if (c.Name.StartsWith("Split_"))
                         {
                             panel1.Controls.Remove(c);
                             c.Dispose();
@@ -1783,6 +1787,8 @@ namespace Blurate
                 if (i == currentContextKern)
                     toFormula += lastCopiedKern;
             }
+            foreach (Control c in Enumerable.OfType<Control>(panel1.Controls).ToList())
+                c.Dispose();
             panel1.Controls.Clear();
             toolTip1.RemoveAll();
             Orig.SetFullFormula(toFormula);
@@ -1808,6 +1814,8 @@ namespace Blurate
                     if (i != currentContextKern)
                         toFormula = toFormula + namey[i] + "]";
                 }
+                foreach (Control c in Enumerable.OfType<Control>(panel1.Controls).ToList())
+                    c.Dispose();
                 panel1.Controls.Clear();
                 toolTip1.RemoveAll();
                 Orig.SetFullFormula(toFormula);
@@ -1826,6 +1834,8 @@ namespace Blurate
                 if (i == currentContextKern)
                     toFormula += "[convolv:({0,0,1})]";
             }
+            foreach (Control c in Enumerable.OfType<Control>(panel1.Controls).ToList())
+                c.Dispose();
             panel1.Controls.Clear();
             toolTip1.RemoveAll();
             Orig.SetFullFormula(toFormula);

@@ -15,7 +15,7 @@ namespace Blurate
             BinaryReader reader = null;
             try
             {
-                reader = new BinaryReader(new FileStream(file, FileMode.Open));
+                reader = new BinaryReader(new FileStream(file, FileMode.Open, FileAccess.Read));
             }
             catch (Exception err)
             {
@@ -29,7 +29,10 @@ namespace Blurate
                 char get_P = reader.ReadChar();
                 char get_36 = reader.ReadChar();
                 if (get_P != 'P' || get_36 != '6')
+                {
+                    reader.Close();
                     return null;
+                }
 
                 reader.ReadChar();
 
@@ -48,7 +51,10 @@ namespace Blurate
                     str_height += readc;
 
                 if (reader.ReadChar() != '2' || reader.ReadChar() != '5' || reader.ReadChar() != '5')
+                {
+                    reader.Close();
                     return null;
+                }
                 reader.ReadChar();
 
                 width = int.Parse(str_width.Trim());
@@ -56,6 +62,7 @@ namespace Blurate
             }
             catch
             {
+                reader.Close();
                 return null;
             }
 
@@ -83,6 +90,10 @@ namespace Blurate
                     p += nOffset;
                 }
                 return bmp;
+            }
+            catch
+            {
+                return null;
             }
             finally
             {

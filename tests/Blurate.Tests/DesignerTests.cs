@@ -43,12 +43,14 @@ namespace Blurate.Tests
         public void SwitchingFilterShowsTheOtherFilter()
         {
             KernelDesigner d = Open("Blur");
+            Panel blurPass = Find<Panel>(d, "Pass_0");
 
             Select<ComboBox>(d, "comboBox1", "Glow");
 
             Assert.Equal("Glow", main.GetKernelName());
             Assert.Equal(main.KernelsList["Glow"], main.GetFullFormula());
             Assert.Equal(2, PassPanels(d));
+            Assert.True(blurPass.IsDisposed);
         }
 
         [Fact]
@@ -96,6 +98,11 @@ namespace Blurate.Tests
             Find<TextBox>(d, "Pass_0_extraInput_G").Text = "55";
 
             Assert.Equal("[Reduce:(60,55,1)][Convolv:{0,0|+}({-2,0,1}{0,0,2}{2,0,1})]", main.GetFullFormula());
+
+            d.Close();
+            main.KernelsList["Spot"] = "[Reduce:(60,40,1{0,0,1}{1,0,2})]";
+            Find<TextBox>(Open("Spot"), "Pass_0_extraInput_R").Text = "5";
+            Assert.Equal("[Reduce:(5,40,1{0,0,1}{1,0,2})]", main.GetFullFormula());
         }
 
         [Fact]
@@ -184,6 +191,18 @@ namespace Blurate.Tests
             centre.PerformClick();
             EnterWeight(d, centre, "q*x");
             Assert.Equal("[Convolv:({-1,-1,-3}{0,0,10}{1,0,4}{1,1,1})]", main.GetFullFormula());
+
+            HoldCtrl(true);
+            right.PerformClick();
+            edge.PerformClick();
+            HoldCtrl(false);
+            EnterWeight(d, centre, "-1.5");
+            Assert.Equal("[Convolv:({-1,-1,-3}{0,0,-1}{1,0,-1}{1,1,-1})]", main.GetFullFormula());
+
+            centre.PerformClick();
+            EnterWeight(d, centre, "-1");
+            Assert.Equal("[Convolv:({-1,-1,-3}{1,0,-1}{1,1,-1}{0,0,-1})]", main.GetFullFormula());
+            Assert.Equal(Color.FromArgb(255, 0, 0), centre.BackColor);
         }
 
         [Fact]
@@ -225,8 +244,10 @@ namespace Blurate.Tests
         {
             KernelDesigner d = Open("Blur");
             string blur = main.GetFullFormula();
+            Panel pass = Find<Panel>(d, "Pass_0");
 
             Find<Button>(d, "Pass_0_addCond").PerformClick();
+            Assert.True(pass.IsDisposed);
             Assert.Equal(blur.TrimEnd(']') + "(Orig_AbsDiffThrsh:{240,203,187,255}-{80, 80, 80, 10})]", main.GetFullFormula());
             Select<ComboBox>(d, "Pass_0_CondSrc_0", "Source");
             Select<ComboBox>(d, "Pass_0_CondFunc_0", "PrcntDiffThrsh");
@@ -270,9 +291,11 @@ namespace Blurate.Tests
             KernelDesigner d = Open("Glow");
             string reduce = "[Reduce:(60,40,1)]", convolv = "[Convolv:{0,0|+}({-2,0,1}{0,0,2}{2,0,1})]";
 
+            Panel pass = Find<Panel>(d, "Pass_0");
             PassMenu(d, 0, "New");
             Assert.Equal(reduce + "[convolv:({0,0,1})]" + convolv, main.GetFullFormula());
             Assert.Equal(3, PassPanels(d));
+            Assert.True(pass.IsDisposed);
 
             PassMenu(d, 0, "Copy");
             PassMenu(d, 2, "Paste");

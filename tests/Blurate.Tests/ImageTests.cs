@@ -106,15 +106,18 @@ namespace Blurate.Tests
         }
 
         [Fact]
-        public void FlatHdrOpensAndSavesAsHdrInTheWritersForm()
+        public void FlatHdrOpensAndSavesAsRadianceHdrThatOpensAgain()
         {
             OpenFromMenu(FlatHdr());
-            Assert.Equal(new[] { Rgb(128, 64, 32), Rgb(10, 20, 30) }, Pixels(Shown()));
+            Color[] shown = Pixels(Shown());
+            Assert.Equal(new[] { Rgb(128, 64, 32), Rgb(10, 20, 30) }, shown);
 
             string saved = Path.Combine(Dir, "saved.hdr");
             SaveFromMenu(saved);
+            Assert.Equal(Ascii("#?RADIANCE\n#Create by Blurate\nFORMAT=32-bit_rle_rgbe\n\n-Y 1 +X 2\n").Concat(new byte[] { 128, 64, 32, 128, 80, 160, 240, 125 }), File.ReadAllBytes(saved));
+            OpenFromMenu(saved);
 
-            Assert.Equal(Ascii("P6\n#Create by Blurate\n2 1 255 ").Concat(new byte[] { 128, 64, 32, 10, 20, 30 }), File.ReadAllBytes(saved));
+            Assert.Equal(shown, Pixels(Shown()));
         }
 
         [Fact]
@@ -127,14 +130,16 @@ namespace Blurate.Tests
         }
 
         [Theory]
-        [InlineData("text.ppm", "PPM")]
-        [InlineData("text.hdr", "Radiance HDR")]
-        public void AFileOfAnotherKindIsRefusedWithAMessage(string name, string kind)
+        [InlineData("text.ppm", "hello\nworld\n", "PPM")]
+        [InlineData("text.hdr", "hello\nworld\n", "Radiance HDR")]
+        [InlineData("cut.ppm", "P6\n4 2\n255\n", "PPM")]
+        [InlineData("cut.hdr", "#?RADIANCE\n\n-Y 1 +X 2\n", "Radiance HDR")]
+        public void AFileOfAnotherKindOrCutShortIsRefusedWithAMessage(string name, string content, string kind)
         {
             string told = null;
             Answer(m => { told = Field<string>(m, "msgbox_text"); m.DialogResult = DialogResult.OK; });
 
-            main.OpenImage(Write(name, Ascii("hello\nworld\n")));
+            main.OpenImage(Write(name, Ascii(content)));
 
             Assert.Contains("is not a valid " + kind + " file", told);
             Assert.Null(Shown());
