@@ -32,7 +32,7 @@ namespace Blurate
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(KernelDesigner));
             this.comboBox1 = new System.Windows.Forms.ComboBox();
             this.panel1 = new System.Windows.Forms.Panel();
-            this.PixelWieght = new System.Windows.Forms.Panel();
+            this.PixelWeight = new System.Windows.Forms.Panel();
             this.PixelWeightInputTextbox = new System.Windows.Forms.TextBox();
             this.label1 = new System.Windows.Forms.Label();
             this.dummybutton = new System.Windows.Forms.Button();
@@ -45,7 +45,7 @@ namespace Blurate
             this.button3 = new System.Windows.Forms.Button();
             this.button2 = new System.Windows.Forms.Button();
             this.dummyesc = new System.Windows.Forms.Button();
-            this.PixelWieght.SuspendLayout();
+            this.PixelWeight.SuspendLayout();
             this.contextMenuStrip1.SuspendLayout();
             this.SuspendLayout();
             // 
@@ -71,17 +71,17 @@ namespace Blurate
             this.panel1.TabIndex = 1;
             this.panel1.MouseDown += new System.Windows.Forms.MouseEventHandler(this.panel1_MouseDown);
             // 
-            // PixelWieght
+            // PixelWeight
             // 
-            this.PixelWieght.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
-            this.PixelWieght.Controls.Add(this.PixelWeightInputTextbox);
-            this.PixelWieght.Controls.Add(this.label1);
-            this.PixelWieght.Location = new System.Drawing.Point(296, 4);
-            this.PixelWieght.Name = "PixelWieght";
-            this.PixelWieght.Size = new System.Drawing.Size(109, 24);
-            this.PixelWieght.TabIndex = 0;
-            this.PixelWieght.Visible = false;
-            this.PixelWieght.Leave += new System.EventHandler(this.PixelWieght_Leave);
+            this.PixelWeight.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
+            this.PixelWeight.Controls.Add(this.PixelWeightInputTextbox);
+            this.PixelWeight.Controls.Add(this.label1);
+            this.PixelWeight.Location = new System.Drawing.Point(296, 4);
+            this.PixelWeight.Name = "PixelWeight";
+            this.PixelWeight.Size = new System.Drawing.Size(109, 24);
+            this.PixelWeight.TabIndex = 0;
+            this.PixelWeight.Visible = false;
+            this.PixelWeight.Leave += new System.EventHandler(this.PixelWeight_Leave);
             // 
             // PixelWeightInputTextbox
             // 
@@ -202,7 +202,7 @@ namespace Blurate
             this.CausesValidation = false;
             this.ClientSize = new System.Drawing.Size(744, 430);
             this.Controls.Add(this.button3);
-            this.Controls.Add(this.PixelWieght);
+            this.Controls.Add(this.PixelWeight);
             this.Controls.Add(this.dummyesc);
             this.Controls.Add(this.button2);
             this.Controls.Add(this.panel1);
@@ -216,8 +216,8 @@ namespace Blurate
             this.Load += new System.EventHandler(this.KernelDesigner_Load);
             this.KeyUp += new System.Windows.Forms.KeyEventHandler(this.KernelDesigner_KeyUp);
             this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.KernelDesigner_MouseDown);
-            this.PixelWieght.ResumeLayout(false);
-            this.PixelWieght.PerformLayout();
+            this.PixelWeight.ResumeLayout(false);
+            this.PixelWeight.PerformLayout();
             this.contextMenuStrip1.ResumeLayout(false);
             this.ResumeLayout(false);
 
@@ -227,7 +227,7 @@ namespace Blurate
 
         private System.Windows.Forms.ComboBox comboBox1;
         private System.Windows.Forms.Panel panel1;
-        private System.Windows.Forms.Panel PixelWieght;
+        private System.Windows.Forms.Panel PixelWeight;
         private System.Windows.Forms.TextBox PixelWeightInputTextbox;
         private System.Windows.Forms.Label label1;
         private System.Windows.Forms.Button dummybutton;

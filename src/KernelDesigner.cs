@@ -834,10 +834,10 @@ namespace Blurate
                             // Places the popup just above the cursor. X comes from the pass's
                             // splitter (Parent.Parent) plus the cell and mouse offsets; Y is based
                             // on panel1, raised by the popup's height.
-                            PixelWieght.Location = new Point(((Control)s).Parent.Parent.Location.X + ((Control)s).Location.X + ex.X,
-                            panel1.Location.Y + ((Control)s).Location.Y + ex.Y - PixelWieght.Size.Height);
-                            PixelWieght.Show();
-                            PixelWieght.Focus();
+                            PixelWeight.Location = new Point(((Control)s).Parent.Parent.Location.X + ((Control)s).Location.X + ex.X,
+                            panel1.Location.Y + ((Control)s).Location.Y + ex.Y - PixelWeight.Size.Height);
+                            PixelWeight.Show();
+                            PixelWeight.Focus();
                         }
                     };
 
@@ -1506,9 +1506,9 @@ namespace Blurate
 
         
 
-        private void PixelWieght_Leave(object sender, EventArgs e)
+        private void PixelWeight_Leave(object sender, EventArgs e)
         {
-            PixelWieght.Hide();
+            PixelWeight.Hide();
         }
 
         /// <summary>
@@ -1648,10 +1648,10 @@ namespace Blurate
                 // Cells keep their new colours, so the selection is dropped without restoring the
                 // old ones.
                 selectedControls.Clear();
-                PixelWieght.Hide();
+                PixelWeight.Hide();
             }
             if (e.KeyCode == Keys.Escape)
-                PixelWieght.Hide();
+                PixelWeight.Hide();
             return;
         }
 
@@ -1737,9 +1737,9 @@ namespace Blurate
 
         private void dummyesc_Click(object sender, EventArgs e)
         {
-            if (PixelWieght.Visible)
+            if (PixelWeight.Visible)
             {
-                PixelWieght.Hide();
+                PixelWeight.Hide();
                 dummyesc.Focus();
             }
         }
