@@ -432,25 +432,25 @@ namespace Blurate
                     // Start of this pass in the full formula: the lengths of the earlier pieces,
                     // plus one for each ']' the split removed. In "[a:()][b:()]", pass 1 starts at
                     // 5+1 = 6.
-                    string[] alltogetherNow = fullFormula.Split(']');
+                    string[] passes = fullFormula.Split(']');
                     int indx = 0;
                     for (int i = 0; i < passNum; i++)
-                        indx += alltogetherNow[i].Length + 1;
+                        indx += passes[i].Length + 1;
 
                     string startFromHere = fullFormula.Substring(indx);
-                    int shiftCrap = startFromHere.IndexOf(":");
+                    int typeEnd = startFromHere.IndexOf(":");
                     // Tested on the old type text, for example "[convolv". Both old and new must
                     // be conv/min/max to keep the existing kernel entries.
-                    bool specialCaseBefore = startFromHere.Substring(0, shiftCrap).ToLower().Contains("conv");
-                    specialCaseBefore |= startFromHere.Substring(0, shiftCrap).ToLower().Contains("min");
-                    specialCaseBefore |= startFromHere.Substring(0, shiftCrap).ToLower().Contains("max");
+                    bool specialCaseBefore = startFromHere.Substring(0, typeEnd).ToLower().Contains("conv");
+                    specialCaseBefore |= startFromHere.Substring(0, typeEnd).ToLower().Contains("min");
+                    specialCaseBefore |= startFromHere.Substring(0, typeEnd).ToLower().Contains("max");
                     bool specialCaseAfter = ((ComboBox)s).SelectedItem.ToString().ToLower().Contains("conv");
                     specialCaseAfter |= ((ComboBox)s).SelectedItem.ToString().ToLower().Contains("min");
                     specialCaseAfter |= ((ComboBox)s).SelectedItem.ToString().ToLower().Contains("max");
                     string whatToSend = fullFormula.Substring(0, indx);
                     // Swaps only the type name and keeps everything from ':' on.
                     // "[Color:(255,0,0,255)]" becomes "[Reduce:(255,0,0,255)]".
-                    whatToSend += "[" + ((ComboBox)s).SelectedItem.ToString() + fullFormula.Substring(indx + shiftCrap);
+                    whatToSend += "[" + ((ComboBox)s).SelectedItem.ToString() + fullFormula.Substring(indx + typeEnd);
                     if(specialCaseBefore && specialCaseAfter)
                         Orig.SetFullFormula(whatToSend);
                     else
@@ -511,10 +511,10 @@ namespace Blurate
                         int passNum = int.Parse(((Control)s).Parent.Name.Split('_')[1]);
                         string fullFormula = Orig.GetFullFormula();
 
-                        string[] alltogetherNow = fullFormula.Split(']');
+                        string[] passes = fullFormula.Split(']');
                         int whereToStart = 0;
                         for (int i = 0; i < passNum; i++)
-                            whereToStart += alltogetherNow[i].Length + 1;
+                            whereToStart += passes[i].Length + 1;
                         // Moves to just past the pass's first '('; the end is its first ')'.
                         whereToStart += fullFormula.Substring(whereToStart).IndexOf("(") + 1;
                         int howFarToGo = fullFormula.Substring(whereToStart).IndexOf(")");
@@ -525,12 +525,12 @@ namespace Blurate
                             // kernel entries in the last part. Its '{' tail is cut off and
                             // re-appended after the rebuilt parameters.
                             string[] newArr = toChange.Split(new char[] { ',' }, 3);
-                            string bydis = newArr[newArr.Length - 1];
+                            string lastPart = newArr[newArr.Length - 1];
                             string toSpliceOn = "";
-                            if (bydis.Contains('{'))
+                            if (lastPart.Contains('{'))
                             {
-                                newArr[newArr.Length - 1] = bydis.Substring(0, bydis.IndexOf('{'));
-                                toSpliceOn = bydis.Substring(bydis.IndexOf('{'));
+                                newArr[newArr.Length - 1] = lastPart.Substring(0, lastPart.IndexOf('{'));
+                                toSpliceOn = lastPart.Substring(lastPart.IndexOf('{'));
                             }
 
 
@@ -570,22 +570,22 @@ namespace Blurate
                         int passNum = int.Parse(((Control)s).Parent.Name.Split('_')[1]);
                         string fullFormula = Orig.GetFullFormula();
 
-                        string[] alltogetherNow = fullFormula.Split(']');
+                        string[] passes = fullFormula.Split(']');
                         int whereToStart = 0;
                         for (int i = 0; i < passNum; i++)
-                            whereToStart += alltogetherNow[i].Length + 1;
+                            whereToStart += passes[i].Length + 1;
                         whereToStart += fullFormula.Substring(whereToStart).IndexOf("(") + 1;
                         int howFarToGo = fullFormula.Substring(whereToStart).IndexOf(")");
                         string toChange = fullFormula.Substring(whereToStart, howFarToGo);
                         try
                         {
                             string[] newArr = toChange.Split(new char[] { ',' }, 3);
-                            string bydis = newArr[newArr.Length - 1];
+                            string lastPart = newArr[newArr.Length - 1];
                             string toSpliceOn = "";
-                            if (bydis.Contains('{'))
+                            if (lastPart.Contains('{'))
                             {
-                                newArr[newArr.Length - 1] = bydis.Substring(0, bydis.IndexOf('{'));
-                                toSpliceOn = bydis.Substring(bydis.IndexOf('{'));
+                                newArr[newArr.Length - 1] = lastPart.Substring(0, lastPart.IndexOf('{'));
+                                toSpliceOn = lastPart.Substring(lastPart.IndexOf('{'));
                             }
 
 
@@ -626,22 +626,22 @@ namespace Blurate
                         int passNum = int.Parse(((Control)s).Parent.Name.Split('_')[1]);
                         string fullFormula = Orig.GetFullFormula();
 
-                        string[] alltogetherNow = fullFormula.Split(']');
+                        string[] passes = fullFormula.Split(']');
                         int whereToStart = 0;
                         for (int i = 0; i < passNum; i++)
-                            whereToStart += alltogetherNow[i].Length + 1;
+                            whereToStart += passes[i].Length + 1;
                         whereToStart += fullFormula.Substring(whereToStart).IndexOf("(") + 1;
                         int howFarToGo = fullFormula.Substring(whereToStart).IndexOf(")");
                         string toChange = fullFormula.Substring(whereToStart, howFarToGo);
                         try
                         {
                             string[] newArr = toChange.Split(new char[] { ',' }, 3);
-                            string bydis = newArr[newArr.Length - 1];
+                            string lastPart = newArr[newArr.Length - 1];
                             string toSpliceOn = "";
-                            if (bydis.Contains('{'))
+                            if (lastPart.Contains('{'))
                             {
-                                newArr[newArr.Length - 1] = bydis.Substring(0, bydis.IndexOf('{'));
-                                toSpliceOn = bydis.Substring(bydis.IndexOf('{'));
+                                newArr[newArr.Length - 1] = lastPart.Substring(0, lastPart.IndexOf('{'));
+                                toSpliceOn = lastPart.Substring(lastPart.IndexOf('{'));
                             }
 
                             toChange = newArr[0] + "," + newArr[1] + "," + ((Control)s).Text + toSpliceOn;
@@ -687,14 +687,14 @@ namespace Blurate
                     int passNum = int.Parse(((Control)s).Parent.Name.Split('_')[1]);
                     string fullFormula = Orig.GetFullFormula();
 
-                    string[] alltogetherNow = fullFormula.Split(']');
+                    string[] passes = fullFormula.Split(']');
                     int whereToStart = 0;
                     for (int i = 0; i < passNum; i++)
-                        whereToStart += alltogetherNow[i].Length + 1;
+                        whereToStart += passes[i].Length + 1;
                     whereToStart += fullFormula.Substring(whereToStart).IndexOf(":") + 1;
                     string old_conds = fullFormula.Substring(whereToStart).Trim();
                     // True when an input block "{...}" directly follows the ':'.
-                    bool exitIfFalse = old_conds.StartsWith("{");
+                    bool hasInputBlock = old_conds.StartsWith("{");
                     string whatToSend = ((ComboBox)s).SelectedItem.ToString().ToLower();
                     if (whatToSend.StartsWith("pass"))
                         whatToSend = whatToSend.Substring(4);
@@ -704,7 +704,7 @@ namespace Blurate
                     // when Pass2 is chosen, and "{1}" becomes "{2}".
                     string newConds = "{" + whatToSend;
                     int howFarToGo = fullFormula.Substring(whereToStart).IndexOf('}')+1;
-                    if (exitIfFalse)
+                    if (hasInputBlock)
                     {
                         string[] toChange = fullFormula.Substring(whereToStart,howFarToGo).Split(',');
                         for(int t =1; t < toChange.Length;t++)
@@ -733,19 +733,19 @@ namespace Blurate
                 for (int yy = 0; yy < chosenWidth[k]; yy++)
                 {
                     // why did i have to do this?
-                    BorderlessButton temp = new BorderlessButton();
+                    BorderlessButton cell = new BorderlessButton();
                     // The default back colour of a new button, used to reset cells whose weight
                     // becomes 0.
-                    ClearButtonColor = temp.BackColor;
-                    temp.Name = starting.Name + "_neighbour_" + xx + "_" + yy;
-                    temp.Text = "";
-                    starting.Controls.Add(temp);
-                    temp.Parent = starting;
+                    ClearButtonColor = cell.BackColor;
+                    cell.Name = starting.Name + "_neighbour_" + xx + "_" + yy;
+                    cell.Text = "";
+                    starting.Controls.Add(cell);
+                    cell.Parent = starting;
                     if (xx == 0 && yy == 0)
                     {
                         // Sizes are taken from the first cell's default height before it is
                         // resized. Until then, btSize and origBtnSize hold their earlier values.
-                        btSize = origBtnSize = temp.Height;
+                        btSize = origBtnSize = cell.Height;
                         if (chosenWidth[k] > 7)
                         {
                             // Grids wider than 7 are shrunk to keep them 7 base cells wide. With a
@@ -756,32 +756,32 @@ namespace Blurate
                         funcCmbo.Width = chosenWidth[k] * btSize;
                         stageCmbo.Width = chosenWidth[k] * btSize;
                     }
-                    temp.hideBorder = true;
+                    cell.hideBorder = true;
                     if (fixedSizeConvolvable)
-                        temp.BackColor = Color.LightGray;
+                        cell.BackColor = Color.LightGray;
                     else
                     {
-                        temp.BackgroundImage = global::Blurate.Properties.Resources.selection;
-                        temp.BackgroundImageLayout = ImageLayout.Zoom;
+                        cell.BackgroundImage = global::Blurate.Properties.Resources.selection;
+                        cell.BackgroundImageLayout = ImageLayout.Zoom;
                     }
                     // Marks the centre cell, offset (0,0). For width 5 this is cell (2,2).
                     if (xx == chosenWidth[k] / 2 && yy == chosenWidth[k] / 2)
                     {
                         if (fixedSizeConvolvable)
-                            temp.BackgroundImage = global::Blurate.Properties.Resources.navigate_cross;
+                            cell.BackgroundImage = global::Blurate.Properties.Resources.navigate_cross;
                         else
-                            temp.BackgroundImage = global::Blurate.Properties.Resources.selection_delete;
-                        temp.BackgroundImageLayout = ImageLayout.Zoom;
+                            cell.BackgroundImage = global::Blurate.Properties.Resources.selection_delete;
+                        cell.BackgroundImageLayout = ImageLayout.Zoom;
                     }
-                    temp.Width = btSize;
-                    temp.Height = btSize;
+                    cell.Width = btSize;
+                    cell.Height = btSize;
                     // xx runs horizontally and yy vertically, matching the x,y order of the kernel
                     // entries.
-                    temp.Left = xx * btSize;
-                    temp.Top = yy * btSize + Top;
-                    temp.AutoSize = false;
-                    temp.FlatStyle = FlatStyle.Popup;
-                    temp.KeyUp += (s, ex) =>
+                    cell.Left = xx * btSize;
+                    cell.Top = yy * btSize + Top;
+                    cell.AutoSize = false;
+                    cell.FlatStyle = FlatStyle.Popup;
+                    cell.KeyUp += (s, ex) =>
                     {
                         if (ex.Control && ex.KeyCode == Keys.A) // ctrl + a
                         {
@@ -799,7 +799,7 @@ namespace Blurate
                         }
                     };
 
-                    temp.MouseUp += (s, ex) =>
+                    cell.MouseUp += (s, ex) =>
                     {
                         if (ex.Button == MouseButtons.Right)
                         {
@@ -807,27 +807,27 @@ namespace Blurate
                             // always applies to at least that cell.
                             if (!selectedControls.ContainsKey((Control)s))
                                 btnClicked((Control)s);
-                            bool am_i_appliable = true;
+                            bool sameWeight = true;
                             bool first = true;
                             double current_val = 0;
                             // Prefills the box only when every selected cell holds the same
                             // weight; otherwise it is left blank.
                             foreach (KeyValuePair<Control, Color> c in selectedControls)
                             {
-                                string[] toparse = c.Key.Name.Split('_');
+                                string[] nameParts = c.Key.Name.Split('_');
                                 if (first)
                                 {
-                                    current_val = convolvVals[PassNum][int.Parse(toparse[3]), int.Parse(toparse[4])];
+                                    current_val = convolvVals[PassNum][int.Parse(nameParts[3]), int.Parse(nameParts[4])];
                                     first = false;
                                 }
                                 else
-                                    if (convolvVals[PassNum][int.Parse(toparse[3]), int.Parse(toparse[4])] != current_val)
+                                    if (convolvVals[PassNum][int.Parse(nameParts[3]), int.Parse(nameParts[4])] != current_val)
                                     {
-                                        am_i_appliable = false;
+                                        sameWeight = false;
                                         break;
                                     }
                             }
-                            if (am_i_appliable)
+                            if (sameWeight)
                                 PixelWeightInputTextbox.Text = current_val.ToString();
                             else
                                 PixelWeightInputTextbox.Text = "";
@@ -841,30 +841,30 @@ namespace Blurate
                         }
                     };
 
-                    temp.Click += (s, ex) =>
+                    cell.Click += (s, ex) =>
                     {
                         btnClicked((Control)s);
                     };
 
                     // PassNum is captured when the cell is built, so reads use this pass's grid.
                     double val = (double)convolvVals[PassNum][xx, yy];
-                    toolTip1.SetToolTip(temp, "W(" + (xx - chosenWidth[k] / 2) + "," + (yy - chosenWidth[k] / 2) + ")=" + val);
+                    toolTip1.SetToolTip(cell, "W(" + (xx - chosenWidth[k] / 2) + "," + (yy - chosenWidth[k] / 2) + ")=" + val);
 
                     // Positive weights shade blue and negative ones red. Stronger weights relative
                     // to maxVal are deeper: with maxVal 4 and weight 1, 200 - 50 = 150 gives
                     // (150,150,255). Zero keeps the default look.
                     if (val > 0)
                     {
-                        int temp1 = 200 - (int)(val / maxVal * 200);
-                        Color newColor = Color.FromArgb(temp1, temp1, 255);
-                        temp.BackColor = newColor;
+                        int shade = 200 - (int)(val / maxVal * 200);
+                        Color newColor = Color.FromArgb(shade, shade, 255);
+                        cell.BackColor = newColor;
                     }
                     else if (val < 0)
                     {
                         val = -val;
-                        int temp1 = 200 - (int)(val / maxVal * 200);
-                        Color newColor = Color.FromArgb(255, temp1, temp1);
-                        temp.BackColor = newColor;
+                        int shade = 200 - (int)(val / maxVal * 200);
+                        Color newColor = Color.FromArgb(255, shade, shade);
+                        cell.BackColor = newColor;
                     }
                 }
             }
@@ -904,13 +904,13 @@ namespace Blurate
                             int passNum = int.Parse(((Control)s).Name.Split('_')[1]);
                             string fullFormula = Orig.GetFullFormula();
 
-                            string[] alltogetherNow = fullFormula.Split(']');
+                            string[] passes = fullFormula.Split(']');
                             int whereToStart = 0;
                             for (int i = 0; i < passNum; i++)
-                                whereToStart += alltogetherNow[i].Length + 1;
+                                whereToStart += passes[i].Length + 1;
                             // Index within the pass, added to the pass start; lands just past the
                             // pass's first '('.
-                            whereToStart += alltogetherNow[passNum].IndexOf('(') + 1;
+                            whereToStart += passes[passNum].IndexOf('(') + 1;
                             string field = fullFormula.Substring(whereToStart);
                             int howFarToGo = field.IndexOf(')');
 
@@ -976,13 +976,13 @@ namespace Blurate
                     int passNum = int.Parse(((Control)s).Parent.Name.Split('_')[1]);
                     string fullFormula = Orig.GetFullFormula();
 
-                    string[] alltogetherNow = fullFormula.Split(']');
+                    string[] passes = fullFormula.Split(']');
                     int whereToStart = 0;
                     for (int i = 0; i < passNum; i++)
-                        whereToStart += alltogetherNow[i].Length + 1;
+                        whereToStart += passes[i].Length + 1;
                     whereToStart += fullFormula.Substring(whereToStart).IndexOf(":") + 1;
                     string old_conds = fullFormula.Substring(whereToStart).Trim();
-                    bool exitIfFalse = old_conds.StartsWith("{");
+                    bool hasInputBlock = old_conds.StartsWith("{");
                     string whatToSend = ((ComboBox)s).SelectedItem.ToString().ToLower();
                     if (whatToSend.StartsWith("pass"))
                         whatToSend = whatToSend.Substring(4);
@@ -992,7 +992,7 @@ namespace Blurate
                     // Replaces the part of the second field before '|' and keeps the function.
                     // "{0,1|+}" becomes "{0,2|+}" when Pass2 is chosen.
                     int howFarToGo = fullFormula.Substring(whereToStart).IndexOf('}') + 1;
-                    if (exitIfFalse)
+                    if (hasInputBlock)
                     {
                         string[] toChange = fullFormula.Substring(whereToStart, howFarToGo).Split(',');
                         for (int t = 0; t < toChange.Length; t++)
@@ -1040,19 +1040,19 @@ namespace Blurate
                 int passNum = int.Parse(((Control)s).Parent.Name.Split('_')[1]);
                 string fullFormula = Orig.GetFullFormula();
 
-                string[] alltogetherNow = fullFormula.Split(']');
+                string[] passes = fullFormula.Split(']');
                 int whereToStart = 0;
                 for (int i = 0; i < passNum; i++)
-                    whereToStart += alltogetherNow[i].Length + 1;
+                    whereToStart += passes[i].Length + 1;
                 whereToStart += fullFormula.Substring(whereToStart).IndexOf(":") + 1;
                 string old_conds = fullFormula.Substring(whereToStart).Trim();
-                bool exitIfFalse = old_conds.StartsWith("{");
+                bool hasInputBlock = old_conds.StartsWith("{");
                 string whatToSend = ((ComboBox)s).SelectedItem.ToString();
                 string newConds = "";
                 int howFarToGo = fullFormula.Substring(whereToStart).IndexOf('}') + 1;
                 // "Pass2" gives "2"; Original gives an empty pass number.
                 string whichOriginalPass = (MergeCmbo.Text == "Original" ? "" : MergeCmbo.Text.Substring(4));
-                if (exitIfFalse)
+                if (hasInputBlock)
                 {
                     string[] toChange = fullFormula.Substring(whereToStart, howFarToGo).Split(',');
                     for (int t = 0; t < toChange.Length; t++)
@@ -1132,18 +1132,18 @@ namespace Blurate
                         int passNum = int.Parse(((Control)s).Name.Split('_')[1]);
                         string fullFormula = Orig.GetFullFormula();
 
-                        string[] alltogetherNow = fullFormula.Split(']');
+                        string[] passes = fullFormula.Split(']');
                         int whereToStart = 0;
                         for (int j = 0; j < passNum; j++)
-                            whereToStart += alltogetherNow[j].Length + 1;
+                            whereToStart += passes[j].Length + 1;
                         int condNum = int.Parse(((Control)s).Name.Split('_')[3]);
-                        string[] alltogetherNow_part2 = alltogetherNow[passNum].Split('(');
+                        string[] passParts = passes[passNum].Split('(');
                         // Splitting the pass on '(' gives "[type:{in}", "params)", then one piece
                         // per condition, so condition n is piece n+2. Summing those lengths plus
                         // one lands just past that condition's '('. For "[t:(p)(c0)(c1)",
                         // condition 1 starts after "[t:(", "p)(" and "c0)(".
                         for (int j =0; j < condNum + 2; j++)
-                            whereToStart += alltogetherNow_part2[j].Length + 1;
+                            whereToStart += passParts[j].Length + 1;
                         string nowField = fullFormula.Substring(whereToStart);
                         // From '(' to ':' the text is "<source>_<function>". Only the source half
                         // is replaced.
@@ -1183,14 +1183,14 @@ namespace Blurate
                         int passNum = int.Parse(((Control)s).Name.Split('_')[1]);
                         string fullFormula = Orig.GetFullFormula();
 
-                        string[] alltogetherNow = fullFormula.Split(']');
+                        string[] passes = fullFormula.Split(']');
                         int whereToStart = 0;
                         for (int j = 0; j < passNum; j++)
-                            whereToStart += alltogetherNow[j].Length + 1;
+                            whereToStart += passes[j].Length + 1;
                         int condNum = int.Parse(((Control)s).Name.Split('_')[3]);
-                        string[] alltogetherNow_part2 = alltogetherNow[passNum].Split('(');
+                        string[] passParts = passes[passNum].Split('(');
                         for (int j = 0; j < condNum + 2; j++)
-                            whereToStart += alltogetherNow_part2[j].Length + 1;
+                            whereToStart += passParts[j].Length + 1;
                         string nowField = fullFormula.Substring(whereToStart);
                         int howFarToGo = nowField.IndexOf(")") + 1;
                         
@@ -1227,14 +1227,14 @@ namespace Blurate
                         int passNum = int.Parse(((Control)s).Name.Split('_')[1]);
                         string fullFormula = Orig.GetFullFormula();
 
-                        string[] alltogetherNow = fullFormula.Split(']');
+                        string[] passes = fullFormula.Split(']');
                         int whereToStart = 0;
                         for (int j = 0; j < passNum; j++)
-                            whereToStart += alltogetherNow[j].Length + 1;
+                            whereToStart += passes[j].Length + 1;
                         int condNum = int.Parse(((Control)s).Name.Split('_')[3]);
-                        string[] alltogetherNow_part2 = alltogetherNow[passNum].Split('(');
+                        string[] passParts = passes[passNum].Split('(');
                         for (int j = 0; j < condNum + 2; j++)
-                            whereToStart += alltogetherNow_part2[j].Length + 1;
+                            whereToStart += passParts[j].Length + 1;
                         string nowField = fullFormula.Substring(whereToStart);
                         int howFarToGo = nowField.IndexOf(":");
                         string toChange = nowField.Substring(0, howFarToGo);
@@ -1296,17 +1296,17 @@ namespace Blurate
                                     int passNum = int.Parse(((Control)s).Name.Split('_')[1]);
                                     string fullFormula = Orig.GetFullFormula();
 
-                                    string[] alltogetherNow = fullFormula.Split(']');
+                                    string[] passes = fullFormula.Split(']');
                                     int whereToStart = 0;
                                     for (int j = 0; j < passNum; j++)
-                                        whereToStart += alltogetherNow[j].Length + 1;
+                                        whereToStart += passes[j].Length + 1;
                                     int condNum = int.Parse(((Control)s).Name.Split('_')[3]);
-                                    string[] alltogetherNow_part2 = alltogetherNow[passNum].Split('(');
+                                    string[] passParts = passes[passNum].Split('(');
                                     for (int j = 0; j < condNum + 2; j++)
-                                        whereToStart += alltogetherNow_part2[j].Length + 1;
+                                        whereToStart += passParts[j].Length + 1;
                                     // Moves past the first '{' of this condition, the
                                     // compare-colour block.
-                                    whereToStart += alltogetherNow_part2[condNum + 2].IndexOf('{') + 1;
+                                    whereToStart += passParts[condNum + 2].IndexOf('{') + 1;
                                     string field = fullFormula.Substring(whereToStart);
                                     int howFarToGo = field.IndexOf("}");
                                     Orig.SetFullFormula(fullFormula.Substring(0, whereToStart) + newDlg.Color.R + "," + newDlg.Color.G + "," + newDlg.Color.B + ",255" + fullFormula.Substring(whereToStart + howFarToGo));
@@ -1332,15 +1332,15 @@ namespace Blurate
                             int passNum = int.Parse(((Control)s).Name.Split('_')[1]);
                             string fullFormula = Orig.GetFullFormula();
 
-                            string[] alltogetherNow = fullFormula.Split(']');
+                            string[] passes = fullFormula.Split(']');
                             int whereToStart = 0;
                             for (int j = 0; j < passNum; j++)
-                                whereToStart += alltogetherNow[j].Length + 1;
+                                whereToStart += passes[j].Length + 1;
                             int condNum = int.Parse(((Control)s).Name.Split('_')[3]);
-                            string[] alltogetherNow_part2 = alltogetherNow[passNum].Split('(');
+                            string[] passParts = passes[passNum].Split('(');
                             for (int j = 0; j < condNum + 2; j++)
-                                whereToStart += alltogetherNow_part2[j].Length + 1;
-                            whereToStart += alltogetherNow_part2[condNum + 2].IndexOf('{') + 1;
+                                whereToStart += passParts[j].Length + 1;
+                            whereToStart += passParts[condNum + 2].IndexOf('{') + 1;
                             string field = fullFormula.Substring(whereToStart);
                             int howFarToGo = field.IndexOf("}");
                             if (((ComboBox)s).SelectedItem.ToString().Equals("FixedColor"))
@@ -1384,15 +1384,15 @@ namespace Blurate
                         int passNum = int.Parse(((Control)s).Name.Split('_')[1]);
                         string fullFormula = Orig.GetFullFormula();
 
-                        string[] alltogetherNow = fullFormula.Split(']');
+                        string[] passes = fullFormula.Split(']');
                         int whereToStart = 0;
                         for (int j = 0; j < passNum; j++)
-                            whereToStart += alltogetherNow[j].Length + 1;
+                            whereToStart += passes[j].Length + 1;
                         int condNum = int.Parse(((Control)s).Name.Split('_')[3]);
-                        string[] alltogetherNow_part2 = alltogetherNow[passNum].Split('(');
+                        string[] passParts = passes[passNum].Split('(');
                         for (int j = 0; j < condNum + 2; j++)
-                            whereToStart += alltogetherNow_part2[j].Length + 1;
-                        whereToStart += alltogetherNow_part2[condNum + 2].IndexOf('{') + 1;
+                            whereToStart += passParts[j].Length + 1;
+                        whereToStart += passParts[condNum + 2].IndexOf('{') + 1;
                         // Starting past the colour's '{', the next '{' is the threshold block.
                         whereToStart = fullFormula.IndexOf('{', whereToStart);
                         string field = fullFormula.Substring(whereToStart);
@@ -1426,10 +1426,10 @@ namespace Blurate
                 int passNum = int.Parse(((Control)s).Name.Split('_')[1]);
                 string fullFormula = Orig.GetFullFormula();
 
-                string[] alltogetherNow = fullFormula.Split(']');
+                string[] passes = fullFormula.Split(']');
                 int whereToStart = 0;
                 for (int i = 0; i < passNum; i++)
-                    whereToStart += alltogetherNow[i].Length + 1;
+                    whereToStart += passes[i].Length + 1;
                 string nowField = fullFormula.Substring(whereToStart);
                 // Moves to this pass's closing ']', so the new condition goes after any existing
                 // ones.
@@ -1540,29 +1540,29 @@ namespace Blurate
                         return;
                     }
                 }
-                int tempTemp = 0;
+                int passNum = 0;
                 // Starts from the entered value's size and rises to the largest stored weight; used
                 // for shading.
                 int max = (int)Math.Abs(cont);
                 foreach (KeyValuePair<Control, Color> c in selectedControls)
                 {
-                    string[] toparse = c.Key.Name.Split('_');
+                    string[] nameParts = c.Key.Name.Split('_');
                     bool need2Update = false;
-                    tempTemp = int.Parse(toparse[1]);
-                    for (int j = 0; j < convolvLis[tempTemp].Count; j++)
+                    passNum = int.Parse(nameParts[1]);
+                    for (int j = 0; j < convolvLis[passNum].Count; j++)
                     {
                         // Rebuilds this pass's grid from the entry list so both agree before the
                         // edit.
-                        convolvVals[tempTemp][(chosenWidth[tempTemp]-1)/2 + convolvLis[tempTemp][j][0], (chosenWidth[tempTemp]-1)/2 + convolvLis[tempTemp][j][1]] = convolvLis[tempTemp][j][2];
-                        if (max < convolvLis[tempTemp][j][2])
-                            max = convolvLis[tempTemp][j][2];
+                        convolvVals[passNum][(chosenWidth[passNum]-1)/2 + convolvLis[passNum][j][0], (chosenWidth[passNum]-1)/2 + convolvLis[passNum][j][1]] = convolvLis[passNum][j][2];
+                        if (max < convolvLis[passNum][j][2])
+                            max = convolvLis[passNum][j][2];
                     }
-                    int x = int.Parse(toparse[3]);
-                    int y = int.Parse(toparse[4]);
+                    int x = int.Parse(nameParts[3]);
+                    int y = int.Parse(nameParts[4]);
                     // Converts the grid position to an offset. With width 5, (5-1)/2 = 2, so cell
                     // (0,4) is offset (-2,2).
-                    int newX = x - ((chosenWidth[tempTemp] - 1) / 2);
-                    int newY = y - ((chosenWidth[tempTemp] - 1) / 2);
+                    int newX = x - ((chosenWidth[passNum] - 1) / 2);
+                    int newY = y - ((chosenWidth[passNum] - 1) / 2);
                     double toPut = (int)cont;
                     // Weights are integers: a number is truncated, and an expression is evaluated per
                     // cell and truncated. "x*x+y*y" at offset (-2,2) gives 8.
@@ -1570,44 +1570,44 @@ namespace Blurate
                         toPut =
                         (int)expressionEvaluator.Execute(System.Text.RegularExpressions.Regex.Replace(PixelWeightInputTextbox.Text.ToLower(), @"\b[xy]\b", m => m.Value == "x" ? newX.ToString() : newY.ToString()));
 
-                    for (int j = 0; j < convolvLis[tempTemp].Count; j++)
+                    for (int j = 0; j < convolvLis[passNum].Count; j++)
                     {
-                        if (convolvLis[tempTemp][j][0] == newX && convolvLis[tempTemp][j][1] == newY)
+                        if (convolvLis[passNum][j][0] == newX && convolvLis[passNum][j][1] == newY)
                         {
-                            if (convolvLis[tempTemp][j][2] == 0)
+                            if (convolvLis[passNum][j][2] == 0)
                                 System.Windows.Forms.MessageBox.Show("Crap!");
-                            convolvLis[tempTemp][j][2] = (int)toPut;
+                            convolvLis[passNum][j][2] = (int)toPut;
                             need2Update = true;
                         }
                     }
                     if (!need2Update)
                     {
                         if (toPut != 0) // only add if the value is needed for the other updates.
-                            convolvLis[tempTemp].Add(new int[] { newX, newY, (int)toPut });
+                            convolvLis[passNum].Add(new int[] { newX, newY, (int)toPut });
                     }
                     else
                     {
                         // Removes the old "{x,y,w}" text for this offset. It is re-added at the
                         // end of the block below if the new weight is nonzero.
                         string formu = Orig.GetFullFormula(); 
-                        string[] namey = formu.Split(']');
+                        string[] passes = formu.Split(']');
                         int pos = 0;
-                        for (int i = 0; i < tempTemp; i++)
-                            pos += namey[i].Length + 1;
+                        for (int i = 0; i < passNum; i++)
+                            pos += passes[i].Length + 1;
                         pos += formu.Substring(pos).IndexOf(":") + 1;
                         pos += formu.Substring(pos).IndexOf("(") + 1;
                         pos += formu.Substring(pos).IndexOf("{" + newX + "," + newY + ",");
                         int toRemoveSize = formu.Substring(pos).IndexOf("}") + 1;
                         Orig.SetFullFormula(Orig.GetFullFormula().Remove(pos, toRemoveSize));
                     }
-                    convolvVals[tempTemp][x, y] = toPut;
+                    convolvVals[passNum][x, y] = toPut;
                     if (toPut != 0)
                     {
                         string formu = Orig.GetFullFormula();
-                        string[] namey = formu.Split(']');
+                        string[] passes = formu.Split(']');
                         int pos = 0;
-                        for (int i = 0; i < tempTemp; i++)
-                            pos += namey[i].Length + 1;
+                        for (int i = 0; i < passNum; i++)
+                            pos += passes[i].Length + 1;
                         pos += formu.Substring(pos).IndexOf(":") + 1;
                         pos += formu.Substring(pos).IndexOf("(") + 1;
                         // Stops at the ')' closing the parameter block, so the entry is inserted
@@ -1620,10 +1620,10 @@ namespace Blurate
                             max = (int)col;
                         // Same shading as when drawing, with max raised to include the new weight.
                         // With max 8 and weight 2, 200 - 50 = 150.
-                        int temp1 = 200 - (int)(col / max * 200);
-                        Color newColor = Color.FromArgb(temp1, temp1, 255);
+                        int shade = 200 - (int)(col / max * 200);
+                        Color newColor = Color.FromArgb(shade, shade, 255);
                         if (toPut < 0)
-                            newColor = Color.FromArgb(255, temp1, temp1);
+                            newColor = Color.FromArgb(255, shade, shade);
                         c.Key.BackColor = newColor;
                     }
                     else
@@ -1633,11 +1633,11 @@ namespace Blurate
                         c.Key.BackColor = ClearButtonColor;
                         if (need2Update)
                         {
-                            for (int j = 0; j < convolvLis[tempTemp].Count; j++)
+                            for (int j = 0; j < convolvLis[passNum].Count; j++)
                             {
-                                if (convolvLis[tempTemp][j][0] == newX && convolvLis[tempTemp][j][1] == newY)
+                                if (convolvLis[passNum][j][0] == newX && convolvLis[passNum][j][1] == newY)
                                 {
-                                    convolvLis[tempTemp].RemoveAt(j);
+                                    convolvLis[passNum].RemoveAt(j);
                                     need2Update = true;
                                 }
                             }
@@ -1675,11 +1675,11 @@ namespace Blurate
                 try
                 {
                     Orig.SetKernelName(comboBox1.SelectedItem.ToString());
-                    List<Control> remUs = Enumerable.OfType<Control>(panel1.Controls).ToList();
+                    List<Control> oldControls = Enumerable.OfType<Control>(panel1.Controls).ToList();
                     panel1.Controls.Clear();
                     // Drops tooltip registrations held for the discarded pass controls.
                     toolTip1.RemoveAll();
-                    foreach (Control c in remUs)
+                    foreach (Control c in oldControls)
                         if (c.Name.StartsWith("Split_"))
                         {
                             panel1.Controls.Remove(c);
@@ -1769,19 +1769,19 @@ namespace Blurate
             string formu = Orig.GetFullFormula();
             // Dropping empty entries removes the piece after the final ']'. Each piece lacks its
             // ']', which is re-added when joining.
-            string[] namey = formu.Split(new char[] { ']' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] passes = formu.Split(new char[] { ']' }, StringSplitOptions.RemoveEmptyEntries);
             // The copy is a complete "[...]" pass, ready to paste after any pass.
-            lastCopiedKern = namey[currentContextKern] + "]";
+            lastCopiedKern = passes[currentContextKern] + "]";
         }
 
         private void pasteToolStripMenuItem_Click(object sender, EventArgs e)
         {
             string toFormula = "";
             string formu = Orig.GetFullFormula();
-            string[] namey = formu.Split(new char[] { ']' }, StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < namey.Length; i++)
+            string[] passes = formu.Split(new char[] { ']' }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < passes.Length; i++)
             {
-                toFormula = toFormula + namey[i] + "]";
+                toFormula = toFormula + passes[i] + "]";
                 // The pasted pass goes directly after the right-clicked one, so later passes move
                 // up an index.
                 if (i == currentContextKern)
@@ -1799,9 +1799,9 @@ namespace Blurate
         {
             string toFormula = "";
             string formu = Orig.GetFullFormula();
-            string[] namey = formu.Split(new char[] { ']' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] passes = formu.Split(new char[] { ']' }, StringSplitOptions.RemoveEmptyEntries);
             // Refuses to delete the only pass.
-            if (namey.Length == 1)
+            if (passes.Length == 1)
             {
                 MessageBox.Show("Need at least one valid pass");
                 return;
@@ -1809,10 +1809,10 @@ namespace Blurate
             DialogResult res = MessageBox.Show("Are you sure you want to delete Pass " + currentContextKern + "?","Delete?",MessageBoxButtons.YesNoCancel);
             if (res == DialogResult.Yes)
             {
-                for (int i = 0; i < namey.Length; i++)
+                for (int i = 0; i < passes.Length; i++)
                 {
                     if (i != currentContextKern)
-                        toFormula = toFormula + namey[i] + "]";
+                        toFormula = toFormula + passes[i] + "]";
                 }
                 foreach (Control c in Enumerable.OfType<Control>(panel1.Controls).ToList())
                     c.Dispose();
@@ -1827,10 +1827,10 @@ namespace Blurate
         {
             string toFormula = "";
             string formu = Orig.GetFullFormula();
-            string[] namey = formu.Split(new char[] { ']' }, StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < namey.Length; i++)
+            string[] passes = formu.Split(new char[] { ']' }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < passes.Length; i++)
             {
-                toFormula = toFormula + namey[i] + "]";
+                toFormula = toFormula + passes[i] + "]";
                 if (i == currentContextKern)
                     toFormula += "[convolv:({0,0,1})]";
             }
