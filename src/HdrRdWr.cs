@@ -200,8 +200,8 @@ namespace Blurate
             float[] fc = new[] { 0.0f, 0.0f, 0.0f, 0.0f };
             if (rgbe[3] != 0) {   /*nonzero pixel*/
                 int i;
-                i = rgbe[3] - (int) (128);
-                f = (float) (Toldexpxy(1.0D, i));
+                i = rgbe[3] - 128;
+                f = (float)Toldexpxy(1.0D, i);
 
 
                 fc[0] = rgbe[0]* f;
@@ -267,8 +267,7 @@ namespace Blurate
                     while (buf_pos < end_of_scanline)
                     {
                         /* read next byte of input */
-                        byte[] buf = new byte[2];
-                        buf = fp.ReadBytes(2);
+                        byte[] buf = fp.ReadBytes(2);
                         if (buf[0] > 128) /* run */
                         {
                             int count = buf[0] - 128;

@@ -342,12 +342,11 @@ namespace Blurate
                             }
                             finally
                             {
-                                // Menu item 2 is Paste in the designer's item order. It is enabled
-                                // only once a pass has been copied.
+                                // Paste is enabled only once a pass has been copied.
                                 if (lastCopiedKern.Trim().Length == 0)
-                                    contextMenuStrip1.Items[2].Enabled = false;
+                                    pasteToolStripMenuItem.Enabled = false;
                                 else
-                                    contextMenuStrip1.Items[2].Enabled = true;
+                                    pasteToolStripMenuItem.Enabled = true;
                                 contextMenuStrip1.Show((Control)s, ex.Location);
                             }
                         }
@@ -847,7 +846,7 @@ namespace Blurate
                     };
 
                     // PassNum is captured when the cell is built, so reads use this pass's grid.
-                    double val = (double)convolvVals[PassNum][xx, yy];
+                    double val = convolvVals[PassNum][xx, yy];
                     toolTip1.SetToolTip(cell, "W(" + (xx - chosenWidth[k] / 2) + "," + (yy - chosenWidth[k] / 2) + ")=" + val);
 
                     // Positive weights shade blue and negative ones red. Stronger weights relative
@@ -856,15 +855,13 @@ namespace Blurate
                     if (val > 0)
                     {
                         int shade = 200 - (int)(val / maxVal * 200);
-                        Color newColor = Color.FromArgb(shade, shade, 255);
-                        cell.BackColor = newColor;
+                        cell.BackColor = Color.FromArgb(shade, shade, 255);
                     }
                     else if (val < 0)
                     {
                         val = -val;
                         int shade = 200 - (int)(val / maxVal * 200);
-                        Color newColor = Color.FromArgb(255, shade, shade);
-                        cell.BackColor = newColor;
+                        cell.BackColor = Color.FromArgb(255, shade, shade);
                     }
                 }
             }
@@ -891,8 +888,7 @@ namespace Blurate
                 if (extraInfo[2].Contains(','))
                     extraInfo[2] = extraInfo[2].Substring(0, extraInfo[2].IndexOf(','));
                 int[] colorSet = Array.ConvertAll(extraInfo, s => int.Parse(s));
-                Color newColor = Color.FromArgb(colorSet[0], colorSet[1], colorSet[2]);
-                colorPicker.BackColor = newColor;
+                colorPicker.BackColor = Color.FromArgb(colorSet[0], colorSet[1], colorSet[2]);
                 colorPicker.MouseClick += (s, ex) =>
                     {
                         ColorDialog newDlg = new ColorDialog();
@@ -1615,7 +1611,7 @@ namespace Blurate
                         pos += formu.Substring(pos).IndexOf(')');
                         Orig.SetFullFormula(Orig.GetFullFormula().Insert(pos, "{" + newX + "," + newY + "," + toPut + "}"));
 
-                        double col = (double)Math.Abs(toPut);
+                        double col = Math.Abs(toPut);
                         if (col > Math.Abs(max))
                             max = (int)col;
                         // Same shading as when drawing, with max raised to include the new weight.
