@@ -108,12 +108,12 @@ namespace Blurate
             }
         }
         /// <summary>
-        /// maps a 128 bit "full color recreational picture" to a 32bit Bitmap
+        /// maps 128 bit pixels (four floats each) to a 32bit Bitmap
         /// </summary>
         /// <param name="inBMP">The bitmap to be created from input data</param>
         /// <param name="inFLT">Source data</param>
-        /// <param name="inGamma">maps exposure, cannot proceed bright stuff, for de,increasing brightness</param>
-        public unsafe static void float2Bitmap(Bitmap inBMP, float[] inFLT, long inGamma)
+        /// <param name="inOffset">taken off every channel, to lower or raise the brightness</param>
+        public unsafe static void float2Bitmap(Bitmap inBMP, float[] inFLT, long inOffset)
         {
             int hRes = inBMP.Height, lRes = inBMP.Width;
             BitmapData bmData = null;
@@ -140,15 +140,15 @@ namespace Blurate
 
                         if (r - 256 > maxChannel) maxChannel = r - 256;
                         if (r < minChannel) minChannel = r;
-                        r -= inGamma;
+                        r -= inOffset;
 
                         if (g - 256 > maxChannel) maxChannel = g - 256;
                         if (g < minChannel) minChannel = g;
-                        g -= inGamma;
+                        g -= inOffset;
 
                         if (b - 256 > maxChannel) maxChannel = b - 256;
                         if (b < minChannel) minChannel = b;
-                        b -= inGamma;
+                        b -= inOffset;
 
 
                         p[0] = (byte)Math.Max(0, Math.Min(255, b)); // b
@@ -185,15 +185,15 @@ namespace Blurate
                 return 1.0 / r;
         }
 
-        public static double Toldexpxy(double x, int exp)
+        /// <summary>
+        /// ldexp(x,exp) == x*2^exp
+        /// </summary>
+        public static double Ldexp(double x, int exp)
         {
             double ee = Math.Pow(2, exp);
             ee *= x;
             return ee;
         }
-        /// <summary>
-        /// ldexp(x,exp) == x*2^exp
-        /// </summary>
         public static float[] rgbe2float(Byte[] rgbe)
         {
             float f;
@@ -201,7 +201,7 @@ namespace Blurate
             if (rgbe[3] != 0) {   /*nonzero pixel*/
                 int i;
                 i = rgbe[3] - 128;
-                f = (float)Toldexpxy(1.0D, i);
+                f = (float)Ldexp(1.0D, i);
 
 
                 fc[0] = rgbe[0]* f;
